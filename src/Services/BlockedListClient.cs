@@ -2,7 +2,6 @@ using Polly;
 using Polly.Extensions.Http;
 using calmeVan.Service.Models;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.DependencyInjection;
 using System.Net.Http.Json;
 
 namespace calmeVan.Service.Services;
@@ -18,7 +17,7 @@ public class BlockedListClient
         _logger = logger;
     }
 
-    public static IAsyncPolicy<HttpResponseMessage> GetRetryPolicy(Microsoft.Extensions.Logging.ILogger logger) =>
+    public static IAsyncPolicy<HttpResponseMessage> GetRetryPolicy(ILogger logger) =>
         HttpPolicyExtensions
             .HandleTransientHttpError()
             .OrResult(msg => msg.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
